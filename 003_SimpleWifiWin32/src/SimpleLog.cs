@@ -1,0 +1,23 @@
+using System.Net.NetworkInformation;
+
+namespace SimpleWifi.Win32
+{
+    public class SimpleLog
+    {
+        //log callback 
+        public delegate void PrintWifiConnectionLog(string log, bool printMac);
+        /// <summary>
+        /// Public static field, so assigning with = replaces every existing subscriber.
+        /// </summary>
+        public static PrintWifiConnectionLog OnPrintWifiConnectionLog;
+
+        public static void log(string msg, bool printMac)
+        {
+            // With no subscriber attached, the message is silently dropped.
+            if (OnPrintWifiConnectionLog == null) return;
+
+            if (OnPrintWifiConnectionLog != null)
+                OnPrintWifiConnectionLog(msg, printMac);            
+        }
+    }
+}
