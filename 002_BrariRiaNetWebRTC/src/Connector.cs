@@ -32,6 +32,11 @@ namespace BrariRia.Net.WebRTC
         private RTCDataChannel _requestDataChannel;
 
         /// <summary>
+        /// Messages waiting for the Api dataChannel to open, in the order of the calls.
+        /// </summary>
+        private readonly List<byte[]> _pendingMessages = new List<byte[]>();
+
+        /// <summary>
         /// 本地生成的 SDP
         /// </summary>
         public string Sdp { get; private set; }
@@ -115,6 +120,10 @@ namespace BrariRia.Net.WebRTC
 
             _requestDataChannel?.close();
             _requestDataChannel = null;
+            lock (_pendingMessages)
+            {
+                _pendingMessages.Clear();
+            }
 
             // Channels are closed before the peer connection so their close handlers still fire
             // while the transport exists.
@@ -131,15 +140,41 @@ namespace BrariRia.Net.WebRTC
         {
             if (_requestDataChannel == null)
             {
-                // The first call creates the request channel, which starts in connecting state, so
-                // that message is dropped silently; later calls send once the channel is open.
+                // The first call creates the request channel, which starts in connecting state;
+                // messages passed until it opens wait and are sent, in the order of the calls,
+                // when it opens. With no link, or once the channel is closed, they are dropped.
                 await CreateRequestDataChannel();
             }
-            if (_requestDataChannel?.readyState == RTCDataChannelState.open)
+            var requestDataChannel = _requestDataChannel;
+            if (requestDataChannel == null || requestDataChannel.readyState == RTCDataChannelState.closed)
             {
-                Logger.Info($"send msg to datachannel {_requestDataChannel.label}, length: {msg.Length}");
-                Logger.Debug("send msg: " + Encoding.UTF8.GetString(msg));
-                _requestDataChannel.send(msg);
+                return;
+            }
+            lock (_pendingMessages)
+            {
+                _pendingMessages.Add(msg);
+                // Checked under the lock, so a channel that opens during the call is not missed.
+                if (requestDataChannel.readyState == RTCDataChannelState.open)
+                {
+                    SendPendingMessages(requestDataChannel);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Sends the waiting messages in order and empties the list.
+        /// </summary>
+        private void SendPendingMessages(RTCDataChannel dc)
+        {
+            lock (_pendingMessages)
+            {
+                foreach (var msg in _pendingMessages)
+                {
+                    Logger.Info($"send msg to datachannel {dc.label}, length: {msg.Length}");
+                    Logger.Debug("send msg: " + Encoding.UTF8.GetString(msg));
+                    dc.send(msg);
+                }
+                _pendingMessages.Clear();
             }
         }
 
@@ -236,6 +271,8 @@ namespace BrariRia.Net.WebRTC
                 new RTCDataChannelInit { ordered = true, negotiated = false });
 
             SetDataChannelDelegate(ref _requestDataChannel, _requestDataChannel.label, false);
+            var requestDataChannel = _requestDataChannel;
+            requestDataChannel.onopen += () => SendPendingMessages(requestDataChannel);
         }
 
         /// <summary>
