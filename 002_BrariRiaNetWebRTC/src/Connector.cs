@@ -182,20 +182,19 @@ namespace BrariRia.Net.WebRTC
         /// 从远端拷贝 SDP 并设置
         /// </summary>
         /// <param name="answer"></param>
-        public void SetRemoteDescrpition(string answer)
+        /// <returns>false when the answer was ignored or the peer connection rejected it</returns>
+        public bool SetRemoteDescrpition(string answer)
         {
             // Null or empty answers, or calls before Connect, are ignored instead of throwing.
             if (string.IsNullOrEmpty(answer)
                 || _pc == null)
             {
-                return;
+                return false;
             }
 
             Logger.Info("set remote descrpition...");
             var remoteSDP = SDP.ParseSDPDescription(answer);
-            // The result of applying the answer is discarded, so a rejected answer is not
-            // reported.
-            _pc.SetRemoteDescription(SdpType.answer, remoteSDP);
+            return _pc.SetRemoteDescription(SdpType.answer, remoteSDP) == SetDescriptionResultEnum.OK;
         }
 
         /// <summary>
