@@ -81,7 +81,7 @@ namespace BrariRia.Net.WebRTC
         public RTCDataChannelState RequestDataChannelState => _requestDataChannel?.readyState ?? RTCDataChannelState.connecting;
 
         /// <summary>
-        /// STCP transport 状态
+        /// SCTP transport 状态
         /// </summary>
         public RTCSctpTransportState SctpTransportState => _pc?.sctp?.state ?? default;
 
@@ -98,7 +98,7 @@ namespace BrariRia.Net.WebRTC
             _pc = new RTCPeerConnection(new RTCConfiguration { iceServers = iceServers });
             // Channels opened by the remote side deliver payloads to OnDataChannelMessage, since
             // they are not marked as signalling.
-            _pc.ondatachannel += dc => { SetDataChannelDelegate(ref dc, "remote", false); };
+            _pc.ondatachannel += dc => { SetDataChannelDelegate(dc, "remote", false); };
             // The signalling channel must exist before the offer is created so that the offer
             // carries a data section; without it there would be nothing to negotiate.
             await CreateSignalDataChannel();
@@ -253,7 +253,7 @@ namespace BrariRia.Net.WebRTC
             _signalDataChannel = await _pc.createDataChannel("api:1",
                 new RTCDataChannelInit { ordered = true, negotiated = false });
 
-            SetDataChannelDelegate(ref _signalDataChannel, _signalDataChannel.label, true);
+            SetDataChannelDelegate(_signalDataChannel, _signalDataChannel.label, true);
         }
 
         /// <summary>
@@ -269,7 +269,7 @@ namespace BrariRia.Net.WebRTC
             _requestDataChannel = await _pc.createDataChannel("api:2",
                 new RTCDataChannelInit { ordered = true, negotiated = false });
 
-            SetDataChannelDelegate(ref _requestDataChannel, _requestDataChannel.label, false);
+            SetDataChannelDelegate(_requestDataChannel, _requestDataChannel.label, false);
             var requestDataChannel = _requestDataChannel;
             requestDataChannel.onopen += () => SendPendingMessages(requestDataChannel);
         }
@@ -278,7 +278,7 @@ namespace BrariRia.Net.WebRTC
         /// label is captured at registration time and used for state events; message logs use the
         /// live channel's label.
         /// </summary>
-        private void SetDataChannelDelegate(ref RTCDataChannel dc, string label, bool isSignal)
+        private void SetDataChannelDelegate(RTCDataChannel dc, string label, bool isSignal)
         {
             dc.onopen += () =>
             {
@@ -305,7 +305,7 @@ namespace BrariRia.Net.WebRTC
                 }
             };
 
-            dc.onerror += (obj) => { Logger.Error("datachannel onerror: " + obj); };
+            dc.onerror += (error) => { Logger.Error("datachannel onerror: " + error); };
         }
 
         /// <summary>
@@ -330,13 +330,13 @@ namespace BrariRia.Net.WebRTC
             {
                 Logger.Debug($"OnIceCandidateError {ric.address}, {ric.port}, {description}");
             };
-            _pc.GetRtpChannel().OnControlDataReceived += (arg1, arg2, arg3) =>
+            _pc.GetRtpChannel().OnControlDataReceived += (localPort, remoteEndPoint, packet) =>
             {
-                Logger.Debug($"OnControlDataReceived {arg2.Address}, {arg2.Port}");
+                Logger.Debug($"OnControlDataReceived {remoteEndPoint.Address}, {remoteEndPoint.Port}");
             };
-            _pc.GetRtpChannel().OnRTPDataReceived += (arg1, arg2, arg3) =>
+            _pc.GetRtpChannel().OnRTPDataReceived += (localPort, remoteEndPoint, packet) =>
             {
-                Logger.Debug($"OnRTPDataReceived {arg2.Address}, {arg2.Port}");
+                Logger.Debug($"OnRTPDataReceived {remoteEndPoint.Address}, {remoteEndPoint.Port}");
             };
             _pc.GetRtpChannel().OnIceCandidate += (ric) =>
             {
