@@ -1,5 +1,3 @@
-using System.Net.NetworkInformation;
-
 namespace SimpleWifi.Win32
 {
     public class SimpleLog
@@ -16,8 +14,7 @@ namespace SimpleWifi.Win32
             // With no subscriber attached, the message is silently dropped.
             if (OnPrintWifiConnectionLog == null) return;
 
-            if (OnPrintWifiConnectionLog != null)
-                OnPrintWifiConnectionLog(msg, printMac);            
+            OnPrintWifiConnectionLog(msg, printMac);
         }
     }
 }
