@@ -1,11 +1,8 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Text;
 using System.Threading.Tasks;
 using SIPSorcery.Net;
-using SIPSorcery.SIP.App;
-using SIPSorcery.Sys;
 using BrariRia.Net.WebRTC.Utils;
 
 namespace BrariRia.Net.WebRTC
